@@ -223,7 +223,7 @@ namespace ContentSecurity.AutoUpdate.MCAFEE
 				mycache.Add(new Uri(context.remoteurl), "Basic", new NetworkCredential(context.user, context.password));
 				mycache.Add(new Uri(maincuri), "Basic", new NetworkCredential(context.user, context.password));
 				req.Credentials = mycache;
-				req.PreAuthenticate = true;
+				req.PreAuthenticate = !context.proxyauthenabled; // under Mono a pre-authenticated request answers no proxy challenge
 
 				if (context.proxyenabled)
 				{				
@@ -273,6 +273,7 @@ namespace ContentSecurity.AutoUpdate.MCAFEE
 				req.BeginGetRequestStream(new AsyncCallback(ReadCallback), rs);
 
 				Trace.WriteLine("async request started, getting response", CATEGORY);
+				rs.allDone.WaitOne();
 				// This gets the response, which in turn uses the response stream, asynchronously
 				r = (HttpWebResponse)req.GetResponse();
 				Trace.WriteLine("got reponse", CATEGORY);
@@ -492,7 +493,7 @@ namespace ContentSecurity.AutoUpdate.MCAFEE
 				mycache.Add(new Uri(context.remoteurl), "Basic", new NetworkCredential(context.user, context.password));
 				mycache.Add(new Uri(maincuri), "Basic", new NetworkCredential(context.user, context.password));
 				req.Credentials = mycache;
-				req.PreAuthenticate = true;
+				req.PreAuthenticate = !context.proxyauthenabled; // under Mono a pre-authenticated request answers no proxy challenge
 
 				if (context.proxyenabled)
 				{				
@@ -749,7 +750,7 @@ namespace ContentSecurity.AutoUpdate.MCAFEE
 				mycache.Add(new Uri(context.remoteurl), "Basic", new NetworkCredential(context.user, context.password));
 				mycache.Add(new Uri(maincuri), "Basic", new NetworkCredential(context.user, context.password));
 				req.Credentials = mycache;
-				req.PreAuthenticate = true;
+				req.PreAuthenticate = !context.proxyauthenabled; // under Mono a pre-authenticated request answers no proxy challenge
 
 				if (context.proxyenabled)
 				{				
@@ -987,14 +988,14 @@ namespace ContentSecurity.AutoUpdate.MCAFEE
 			{
 				RequestState rs = (RequestState) asynchronousResult.AsyncState;
 
+				// signal least async request for the stream completion
+				allDone = rs.allDone;
+
 				// Get the WebRequest.
 				WebRequest myWebRequest1 = rs.Request;
 
 				// End the Asynchronus request to get the request stream.
 				io = myWebRequest1.EndGetRequestStream(asynchronousResult);
-
-				// signal least async request for the stream completion
-				allDone = rs.allDone;
 
 				// Gets the post data
 				string Postdata = rs.PostData;
