@@ -77,9 +77,10 @@ namespace ContentSecurity.AutoUpdate.MCAFEE.Tests
 			Assert.False(File.Exists(ctx.engine_temp_directory + "\\23avv.gem"));
 
 			server.Kill();
-			string[] posts = Regex.Split(server.StandardOutput.ReadToEnd(), "POST /license/landetro.key ");
-			Assert.Equal(new[] { FORM, FORM.Replace("12avv", "23avv") }, new[] { posts[1].Split('\n')[0], posts[2].Split('\n')[0] });
-			Assert.Equal(3, posts.Length);
+			string log = server.StandardOutput.ReadToEnd();
+			Assert.Contains("POST /license/landetro.key " + FORM + "\n", log);
+			Assert.Contains("POST /license/landetro.key " + FORM.Replace("12avv", "23avv") + "\n", log);
+			Assert.Equal(2, Regex.Matches(log, "POST ").Count);
 		}
 
 		[Fact]

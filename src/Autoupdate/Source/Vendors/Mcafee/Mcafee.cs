@@ -493,7 +493,7 @@ namespace ContentSecurity.AutoUpdate.MCAFEE
 				mycache.Add(new Uri(context.remoteurl), "Basic", new NetworkCredential(context.user, context.password));
 				mycache.Add(new Uri(maincuri), "Basic", new NetworkCredential(context.user, context.password));
 				req.Credentials = mycache;
-				req.PreAuthenticate = !context.proxyauthenabled; // under Mono a pre-authenticated request answers no proxy challenge
+				req.PreAuthenticate = !context.proxyauthenabled;
 
 				if (context.proxyenabled)
 				{				
@@ -750,7 +750,7 @@ namespace ContentSecurity.AutoUpdate.MCAFEE
 				mycache.Add(new Uri(context.remoteurl), "Basic", new NetworkCredential(context.user, context.password));
 				mycache.Add(new Uri(maincuri), "Basic", new NetworkCredential(context.user, context.password));
 				req.Credentials = mycache;
-				req.PreAuthenticate = !context.proxyauthenabled; // under Mono a pre-authenticated request answers no proxy challenge
+				req.PreAuthenticate = !context.proxyauthenabled;
 
 				if (context.proxyenabled)
 				{				
