@@ -121,6 +121,18 @@ namespace ContentSecurity.AutoUpdate.MCAFEE.Tests
 		}
 
 		[Fact]
+		public void Resume_EndsWhenTheRangeIsAnsweredWithTheWholeFile()
+		{
+			settings["USEHTTPRESUMEDIFFUPDATE"] = "true";
+			settings["current_server"] = "http://127.0.0.1:" + Listen(GEM.Replace("first diff", "first"), GEM, GEM);
+
+			Update("1", "2");
+
+			Assert.Equal(2, requests.Count);
+			Assert.Null(Merged());
+		}
+
+		[Fact]
 		public void ExpectationFailed_PostsAgainWithoutExpect()
 		{
 			settings["current_server"] = "http://127.0.0.1:" + Listen("HTTP/1.1 417 Expectation Failed\r\nContent-Length: 0\r\nConnection: close\r\n\r\n", GEM);
@@ -157,6 +169,16 @@ namespace ContentSecurity.AutoUpdate.MCAFEE.Tests
 			Program.Run(ref ctx);
 
 			Assert.Null(ctx.parm["DOWNLOADFINALSTATE"]);
+			Assert.Null(Merged());
+
+			settings["USEHTTPRESUMEDIFFUPDATE"] = "true";
+			settings["current_server"] = "http://127.0.0.1:" + Listen(GEM.Replace("first diff", "first"), GEM);
+			ctx = Program.Context(settings, new[] { "1", "2", "0" });
+			ctx.stopevent.Set();
+
+			Program.Run(ref ctx);
+
+			Assert.Single(requests);
 			Assert.Null(Merged());
 		}
 

@@ -190,8 +190,8 @@ namespace ContentSecurity.AutoUpdate.MCAFEE
 						break;
 					}
 
-					// too dangerous
-					if (context.bytes_received_in_last_request == 0)
+					// too dangerous, or stop requested
+					if (context.bytes_received_in_last_request == 0 || context.stopevent.WaitOne(0, false))
 					{
 						result = false;
 						break;
@@ -853,6 +853,12 @@ namespace ContentSecurity.AutoUpdate.MCAFEE
 
 						break;
 					}
+				}
+
+				if (context.content_range == "" && !context.download_first_part)
+				{
+					Trace.WriteLine("warning: no Content-Range, the whole file came again", CATEGORY);
+					return false;
 				}
 				
 				#endregion 
