@@ -22,6 +22,7 @@ namespace ContentSecurity.AutoUpdate.MCAFEE.Tests
 		string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 		NameValueCollection settings = new NameValueCollection();
 		List<string> requests = new List<string>();
+		List<TcpListener> listeners = new List<TcpListener>();
 		Process server;
 
 		public McafeeTests()
@@ -56,6 +57,8 @@ namespace ContentSecurity.AutoUpdate.MCAFEE.Tests
 
 		public void Dispose()
 		{
+			foreach (TcpListener listener in listeners)
+				listener.Stop();
 			if (!server.HasExited)
 				server.Kill();
 			Directory.Delete(dir, true);
@@ -77,6 +80,7 @@ namespace ContentSecurity.AutoUpdate.MCAFEE.Tests
 			Assert.False(File.Exists(ctx.engine_temp_directory + "\\23avv.gem"));
 
 			server.Kill();
+			server.WaitForExit();
 			string log = server.StandardOutput.ReadToEnd();
 			Assert.Contains("POST /license/landetro.key " + FORM + "\n", log);
 			Assert.Contains("POST /license/landetro.key " + FORM.Replace("12avv", "23avv") + "\n", log);
@@ -203,38 +207,46 @@ namespace ContentSecurity.AutoUpdate.MCAFEE.Tests
 			return port;
 		}
 
-		// stages what the stand-in server can't: the answers go out in turn, on one connection until one says close
+		// stages what the stand-in server can't: the answers go out in turn, on one connection until one says close;
+		// answers left over wait until the test ends
 		int Listen(params string[] answers)
 		{
 			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
+			listeners.Add(listener);
 			new Thread(() =>
 			{
 				TcpClient client = null;
-				foreach (string answer in answers)
+				try
 				{
-					client = client ?? listener.AcceptTcpClient();
-					NetworkStream s = client.GetStream();
-					string request = "";
-					int b;
-					while (!request.EndsWith("\r\n\r\n") && (b = s.ReadByte()) >= 0)
-						request += (char)b;
-					Match length = Regex.Match(request, "Content-Length: (\\d+)");
-					int left = length.Success ? int.Parse(length.Groups[1].Value) : 0;
-					for (; left > 0 && !request.Contains("Expect:"); left--)
-						request += (char)s.ReadByte();
-					requests.Add(request);
-					byte[] bytes = Encoding.ASCII.GetBytes(answer);
-					s.Write(bytes, 0, bytes.Length);
-					if (answer.Contains("Connection: close"))
+					foreach (string answer in answers)
 					{
-						client.Close();
-						client = null;
+						client = client ?? listener.AcceptTcpClient();
+						NetworkStream s = client.GetStream();
+						string request = "";
+						int b;
+						while (!request.EndsWith("\r\n\r\n") && (b = s.ReadByte()) >= 0)
+							request += (char)b;
+						Match length = Regex.Match(request, "Content-Length: (\\d+)");
+						int left = length.Success ? int.Parse(length.Groups[1].Value) : 0;
+						for (; left > 0 && !request.Contains("Expect:"); left--)
+							request += (char)s.ReadByte();
+						requests.Add(request);
+						byte[] bytes = Encoding.ASCII.GetBytes(answer);
+						s.Write(bytes, 0, bytes.Length);
+						if (answer.Contains("Connection: close"))
+						{
+							client.Close();
+							client = null;
+						}
+						for (; client != null && left > 0; left--)
+							s.ReadByte();
 					}
-					for (; client != null && left > 0; left--)
-						s.ReadByte();
+					listener.Stop();
 				}
-				listener.Stop();
+				catch (SocketException)
+				{
+				}
 			}) { IsBackground = true }.Start();
 			return ((IPEndPoint)listener.LocalEndpoint).Port;
 		}
