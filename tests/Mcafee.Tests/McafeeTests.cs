@@ -208,7 +208,7 @@ namespace ContentSecurity.AutoUpdate.MCAFEE.Tests
 		}
 
 		// stages what the stand-in server can't: the answers go out in turn, on one connection until one says close;
-		// answers left over wait until the test ends
+		// answers left over wait until the test ends, and the stage ends when the test or the client closes
 		int Listen(params string[] answers)
 		{
 			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
@@ -244,7 +244,7 @@ namespace ContentSecurity.AutoUpdate.MCAFEE.Tests
 					}
 					listener.Stop();
 				}
-				catch (SocketException)
+				catch (Exception)
 				{
 				}
 			}) { IsBackground = true }.Start();
