@@ -425,7 +425,7 @@ namespace ContentSecurity.AutoUpdate.MCAFEE
 			}
 			catch (WebException we)
 			{
-				if (we.Response == null || ((HttpWebResponse)we.Response).StatusCode != (HttpStatusCode)417) // 417 = expectation failed
+				if (we.Response == null || ((HttpWebResponse)we.Response).StatusCode != HttpStatusCode.ExpectationFailed)
 				{
 					Trace.WriteLine("error: Web request error", CATEGORY);
 
