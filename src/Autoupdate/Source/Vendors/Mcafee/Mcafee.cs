@@ -319,10 +319,10 @@ namespace ContentSecurity.AutoUpdate.MCAFEE
 						Trace.WriteLine("Content-Range: " + context.content_range, CATEGORY);
 
 						long current_start;
-						long total_transfered;
+						long current_end;
 						long total;
 						
-						if (parse_content_range(context.content_range, out current_start, out total_transfered, out total))
+						if (parse_content_range(context.content_range, out current_start, out current_end, out total))
 						{
 							if (total != context.content_length)
 							{
@@ -583,10 +583,10 @@ namespace ContentSecurity.AutoUpdate.MCAFEE
 						Trace.WriteLine("Content-Range: " + context.content_range, CATEGORY);
 
 						long current_start;
-						long total_transfered;
+						long current_end;
 						long total;
 						
-						if (parse_content_range(context.content_range, out current_start, out total_transfered, out total))
+						if (parse_content_range(context.content_range, out current_start, out current_end, out total))
 						{
 							if (total != context.content_length)
 							{
@@ -828,10 +828,10 @@ namespace ContentSecurity.AutoUpdate.MCAFEE
 						Trace.WriteLine("Content-Range: " + context.content_range, CATEGORY);
 
 						long current_start;
-						long total_transfered;
+						long current_end;
 						long total;
 						
-						if (parse_content_range(context.content_range, out current_start, out total_transfered, out total))
+						if (parse_content_range(context.content_range, out current_start, out current_end, out total))
 						{
 							if (total != context.content_length)
 							{
